@@ -304,15 +304,18 @@ namespace IP_Switcher
         // Calling Netsh
         public void callNetsh(String argv)
         {
-            // Starts netsh and returns at once without waiting or reading an exit code, so callers
-            // may update the status before netsh has finished.
-            System.Diagnostics.Process process = new System.Diagnostics.Process();
-            process.StartInfo.FileName = "netsh.exe";
-            process.StartInfo.Arguments = argv;
-            process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            process.StartInfo.UseShellExecute = false;
-            process.StartInfo.CreateNoWindow = true;
-            process.Start();
+            // Waits for netsh to finish, so commands run in order and the status follows them.
+            // The exit code is not read.
+            using (System.Diagnostics.Process process = new System.Diagnostics.Process())
+            {
+                process.StartInfo.FileName = "netsh.exe";
+                process.StartInfo.Arguments = argv;
+                process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                process.StartInfo.UseShellExecute = false;
+                process.StartInfo.CreateNoWindow = true;
+                process.Start();
+                process.WaitForExit();
+            }
         }
 
         // Calling Netsh and getting Output
@@ -334,12 +337,13 @@ namespace IP_Switcher
         }
 
         /// <summary>
-        /// Only a ProxyEnable value of exactly 1 counts as enabled.
+        /// Only a ProxyEnable value of exactly 1 counts as enabled. A missing value counts as 0.
         /// </summary>
         private bool isProxyEnabled()
         {
             RegistryKey RegKey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true);
-            int IsProxyEnableValue = (int)RegKey.GetValue("ProxyEnable");
+            int IsProxyEnableValue = (int)RegKey.GetValue("ProxyEnable", 0);
+            RegKey.Close();
 
             if (IsProxyEnableValue == 1)
                 return true;
@@ -357,6 +361,7 @@ namespace IP_Switcher
             Registry = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true);
             Registry.SetValue("ProxyEnable", 1);
             Registry.SetValue("ProxyServer", proxyAddr);
+            Registry.Close();
 
             settingsReturn = InternetSetOption(IntPtr.Zero, INTERNET_OPTION_SETTINGS_CHANGED, IntPtr.Zero, 0);
             refreshReturn = InternetSetOption(IntPtr.Zero, INTERNET_OPTION_REFRESH, IntPtr.Zero, 0);
@@ -370,6 +375,7 @@ namespace IP_Switcher
             RegistryKey Registry;
             Registry = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true);
             Registry.SetValue("ProxyEnable", 0);
+            Registry.Close();
 
             settingsReturn = InternetSetOption(IntPtr.Zero, INTERNET_OPTION_SETTINGS_CHANGED, IntPtr.Zero, 0);
             refreshReturn = InternetSetOption(IntPtr.Zero, INTERNET_OPTION_REFRESH, IntPtr.Zero, 0);
@@ -443,6 +449,15 @@ namespace IP_Switcher
                 // LoadAdapters lists.
                 NetworkInterface[] adapters = NetworkInterface.GetAllNetworkInterfaces();
                 NetworkInterface adapter = adapters.Where(i => i.Name == comboBoxAdapter.SelectedItem.ToString()).FirstOrDefault();
+
+                // A disconnected or IPv4-only adapter may have fewer than two addresses, so show
+                // those it has.
+                UnicastIPAddressInformationCollection addresses = adapter.GetIPProperties().UnicastAddresses;
+                if (addresses.Count < 2)
+                {
+                    labelStatus.Text = comboBoxAdapter.SelectedItem.ToString() + " IP Address = " + String.Join(" @ ", addresses.Select(a => a.Address.ToString()));
+                    return;
+                }
 
                 String adapterip = adapter.GetIPProperties().UnicastAddresses[0].Address.ToString();
                 IPAddress ipaddress = System.Net.IPAddress.Parse(adapterip);

@@ -81,12 +81,14 @@ namespace IP_Switcher
         }
 
         /// <summary>
-        /// Checks fields in order and stops at the first invalid one, which gets focus. The proxy
-        /// address is not checked.
+        /// Checks fields in order and stops at the first invalid one, which gets focus. The name
+        /// must not be blank; the proxy address is not checked.
         /// </summary>
         private void buttonSaveProfile_Click(object sender, RoutedEventArgs e)
         {
-            if (properIP(textIPAddress) && properIP(textSubnetMask) && properIP(textDefaultGateway) && properIP(textPrimaryDNS) && properIP(textSecondaryDNS)) {
+            if (String.IsNullOrWhiteSpace(textProfileName.Text))
+                textProfileName.Focus();
+            else if (properIP(textIPAddress) && properIP(textSubnetMask) && properIP(textDefaultGateway) && properIP(textPrimaryDNS) && properIP(textSecondaryDNS)) {
                 Profile profile = new Profile();
                 profile.ProfileName = textProfileName.Text.ToString();
                 profile.IPAddress = textIPAddress.Text.ToString();
