@@ -459,10 +459,10 @@ namespace IP_Switcher
                     return;
                 }
 
-                String adapterip = adapter.GetIPProperties().UnicastAddresses[0].Address.ToString();
+                String adapterip = addresses[0].Address.ToString();
                 IPAddress ipaddress = System.Net.IPAddress.Parse(adapterip);
 
-                adapterip = adapter.GetIPProperties().UnicastAddresses[1].Address.ToString();
+                adapterip = addresses[1].Address.ToString();
                 IPAddress gateway = System.Net.IPAddress.Parse(adapterip);
 
                 labelStatus.Text = comboBoxAdapter.SelectedItem.ToString() + " IP Address = " + gateway.ToString() + " @ " + ipaddress.ToString();
