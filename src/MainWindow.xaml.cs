@@ -174,7 +174,7 @@ namespace IP_Switcher
                 {
                     Profile loaded_profile = loadProfile(comboBoxProfiles.SelectedValue.ToString());
 
-                    if (loaded_profile.ProxyAddress.ToString() != "")
+                    if (loaded_profile.ProxyAddress != "")
                     {
                         // Set the server key..
                         enableProxy(loaded_profile.ProxyAddress);
@@ -217,7 +217,7 @@ namespace IP_Switcher
 
                 if (ip_address != "")
                 {
-                    callNetsh("interface ip set address \"" + netshQuoted(comboBoxAdapter.SelectedValue.ToString()) + "\" static " + netshToken(ip_address) + " " + netshToken(subnet_mask) + " " + netshToken(default_gateway) + "");
+                    callNetsh("interface ip set address \"" + netshQuoted(comboBoxAdapter.SelectedValue.ToString()) + "\" static " + netshToken(ip_address) + " " + netshToken(subnet_mask) + " " + netshToken(default_gateway));
                     ip_address_used = ip_address;
                 }
                 else
@@ -229,7 +229,7 @@ namespace IP_Switcher
                 if (primary_dns != "")
                 {
                     // "set dns static" replaces the adapter's DNS list with this one server.
-                    callNetsh("interface ip set dns \"" + netshQuoted(comboBoxAdapter.SelectedValue.ToString()) + "\" static " + netshToken(primary_dns) + "");
+                    callNetsh("interface ip set dns \"" + netshQuoted(comboBoxAdapter.SelectedValue.ToString()) + "\" static " + netshToken(primary_dns));
                     dns_used = primary_dns;
                 }
 
@@ -256,7 +256,7 @@ namespace IP_Switcher
                     proxy_used = "disabled";
                 }
 
-                labelStatus.Text = "We had set the Ip Address to " + ip_address_used + ", the DNS to " + dns_used + " and proxy to " + proxy_used + "";
+                labelStatus.Text = "We had set the Ip Address to " + ip_address_used + ", the DNS to " + dns_used + " and proxy to " + proxy_used;
 
                 BindUI();
             }

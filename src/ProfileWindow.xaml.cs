@@ -90,13 +90,13 @@ namespace IP_Switcher
                 textProfileName.Focus();
             else if (properIP(textIPAddress) && properIP(textSubnetMask) && properIP(textDefaultGateway) && properIP(textPrimaryDNS) && properIP(textSecondaryDNS)) {
                 Profile profile = new Profile();
-                profile.ProfileName = textProfileName.Text.ToString();
-                profile.IPAddress = textIPAddress.Text.ToString();
-                profile.SubnetMask = textSubnetMask.Text.ToString();
-                profile.DefaultGateway = textDefaultGateway.Text.ToString();
-                profile.PrimaryDNS = textPrimaryDNS.Text.ToString();
-                profile.SecondaryDNS = textSecondaryDNS.Text.ToString();
-                profile.ProxyAddress = textProxyAddress.Text.ToString();
+                profile.ProfileName = textProfileName.Text;
+                profile.IPAddress = textIPAddress.Text;
+                profile.SubnetMask = textSubnetMask.Text;
+                profile.DefaultGateway = textDefaultGateway.Text;
+                profile.PrimaryDNS = textPrimaryDNS.Text;
+                profile.SecondaryDNS = textSecondaryDNS.Text;
+                profile.ProxyAddress = textProxyAddress.Text;
 
                 // For example, "Home Office" is saved as profiles\Home_Office.json, replacing any
                 // existing file of that name.
@@ -127,8 +127,8 @@ namespace IP_Switcher
         /// parse as an IPv4 or IPv6 address.
         /// </summary>
         private bool properIP(TextBox input) {
-            String ip = input.Text.ToString();
-            if (input.Text.ToString() == "") return true;
+            String ip = input.Text;
+            if (ip == "") return true;
 
             IPAddress address;
             if (IPAddress.TryParse(ip, out address))
