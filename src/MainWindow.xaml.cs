@@ -459,13 +459,10 @@ namespace IP_Switcher
                     return;
                 }
 
-                String adapterip = addresses[0].Address.ToString();
-                IPAddress ipaddress = System.Net.IPAddress.Parse(adapterip);
+                IPAddress firstAddress = addresses[0].Address;
+                IPAddress secondAddress = addresses[1].Address;
 
-                adapterip = addresses[1].Address.ToString();
-                IPAddress gateway = System.Net.IPAddress.Parse(adapterip);
-
-                labelStatus.Text = comboBoxAdapter.SelectedItem.ToString() + " IP Address = " + gateway.ToString() + " @ " + ipaddress.ToString();
+                labelStatus.Text = comboBoxAdapter.SelectedItem.ToString() + " IP Address = " + secondAddress.ToString() + " @ " + firstAddress.ToString();
             }
         }
     }
