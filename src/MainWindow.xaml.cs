@@ -357,11 +357,11 @@ namespace IP_Switcher
         /// </summary>
         private void enableProxy(String proxyAddr)
         {
-            RegistryKey Registry;
-            Registry = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true);
-            Registry.SetValue("ProxyEnable", 1);
-            Registry.SetValue("ProxyServer", proxyAddr);
-            Registry.Close();
+            RegistryKey RegKey;
+            RegKey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true);
+            RegKey.SetValue("ProxyEnable", 1);
+            RegKey.SetValue("ProxyServer", proxyAddr);
+            RegKey.Close();
 
             settingsReturn = InternetSetOption(IntPtr.Zero, INTERNET_OPTION_SETTINGS_CHANGED, IntPtr.Zero, 0);
             refreshReturn = InternetSetOption(IntPtr.Zero, INTERNET_OPTION_REFRESH, IntPtr.Zero, 0);
@@ -372,10 +372,10 @@ namespace IP_Switcher
         /// </summary>
         private void disableProxy()
         {
-            RegistryKey Registry;
-            Registry = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true);
-            Registry.SetValue("ProxyEnable", 0);
-            Registry.Close();
+            RegistryKey RegKey;
+            RegKey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true);
+            RegKey.SetValue("ProxyEnable", 0);
+            RegKey.Close();
 
             settingsReturn = InternetSetOption(IntPtr.Zero, INTERNET_OPTION_SETTINGS_CHANGED, IntPtr.Zero, 0);
             refreshReturn = InternetSetOption(IntPtr.Zero, INTERNET_OPTION_REFRESH, IntPtr.Zero, 0);
