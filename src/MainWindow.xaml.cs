@@ -77,11 +77,11 @@ namespace IP_Switcher
             LoadProfiles();
             LoadAdapters();
 
-            Settings load_temp = loadSettings();
-            if (load_temp != null)
+            Settings loaded_settings = loadSettings();
+            if (loaded_settings != null)
             {
-                comboBoxAdapter.SelectedValue = load_temp.SelectedAdapter;
-                comboBoxProfiles.SelectedValue = load_temp.SelectedProfile;
+                comboBoxAdapter.SelectedValue = loaded_settings.SelectedAdapter;
+                comboBoxProfiles.SelectedValue = loaded_settings.SelectedProfile;
             }
         }
 

@@ -69,15 +69,15 @@ namespace IP_Switcher
 
             // JSON
             JavaScriptSerializer json = new JavaScriptSerializer();
-            Profile temp = json.Deserialize<Profile>(contents);
+            Profile loaded_profile = json.Deserialize<Profile>(contents);
 
-            textProfileName.Text = temp.ProfileName.Replace("_", " ");
-            textIPAddress.Text = temp.IPAddress;
-            textSubnetMask.Text = temp.SubnetMask;
-            textDefaultGateway.Text = temp.DefaultGateway;
-            textPrimaryDNS.Text = temp.PrimaryDNS;
-            textSecondaryDNS.Text = temp.SecondaryDNS;
-            textProxyAddress.Text = temp.ProxyAddress;
+            textProfileName.Text = loaded_profile.ProfileName.Replace("_", " ");
+            textIPAddress.Text = loaded_profile.IPAddress;
+            textSubnetMask.Text = loaded_profile.SubnetMask;
+            textDefaultGateway.Text = loaded_profile.DefaultGateway;
+            textPrimaryDNS.Text = loaded_profile.PrimaryDNS;
+            textSecondaryDNS.Text = loaded_profile.SecondaryDNS;
+            textProxyAddress.Text = loaded_profile.ProxyAddress;
         }
 
         /// <summary>
